@@ -186,8 +186,12 @@ namespace BelneVel.CollisionDetection
 					// Example: id 3 reads the O1 and O2 members of the structure at file name +
 					// "\TM3".
 					string monPath =  currentFileName + "\\TM" + Convert.ToString(currentTorqueId);
-					StructValue monVal = KRL.Variables[monPath].ADSValue as StructValue;
-					ShowOffsetInPlugIn((int)monVal["O1"].Value, (int)monVal["O2"].Value);
+					try
+					{
+						StructValue monVal = KRL.Variables[monPath].ADSValue as StructValue;
+						ShowOffsetInPlugIn((int)monVal["O1"].Value, (int)monVal["O2"].Value);
+					}
+					catch (Exception) {NotActive();}
 				}	
 			} 
 		}
@@ -646,8 +650,8 @@ namespace BelneVel.CollisionDetection
 					else
 						NotActive();
 				}
-				catch (BelneVel.KRCModel.KRCException) {;}
-				catch (Exception) {;}
+				catch (BelneVel.KRCModel.KRCException) {NotActive();}
+				catch (Exception) {NotActive();}
 			}
 		}
 

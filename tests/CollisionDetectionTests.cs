@@ -4,7 +4,6 @@ using System.Drawing;
 using System.IO;
 using BelneVel.CollisionDetection.Controls;
 using BelneVel.Example;
-using BelneVel.KRCModel;
 using BelneVel.KRCModel.Robot;
 using BelneVel.KRCModel.Robot.Interpreter;
 using BelneVel.KRLDom;
@@ -194,8 +193,9 @@ namespace BelneVel.CollisionDetection.Tests
 			Start();
 			Set("TQM_TEMP.ID", 3);
 			Press(0, true);
+			Press(0, true);
 			Assert.Equal("skTMFreeze", Bar);
-			Assert.Throws<KRCException>(() => plugIn.PressSoftKey(64));
+			plugIn.PressSoftKey(64);
 			Assert.Contains("Wrong data path", messages.ToString());
 			Assert.Equal("skTM_Active", Bar);
 		}

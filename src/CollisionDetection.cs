@@ -513,13 +513,13 @@ namespace BelneVel.CollisionDetection
 
 		private void OnProModeChanged(object sender, ProgramModeChangedEventArgs ea)
 		{
-			ProModes currentTemp = ea.NewProMode;
+			ProModes newProMode = ea.NewProMode;
 
 			// Entering step mode blocks adjusting: offsets show "N. A.", the param keys are
 			// disabled and any pending edit is dropped.
-			if (currentTemp == ProModes.step)
+			if (newProMode == ProModes.step)
 			{		
-				currentProMode = currentTemp;
+				currentProMode = newProMode;
 				longTqmOffset1.StringValue  = "N. A.";
 				longTqmOffset2.StringValue  = "N. A.";
 				if (freezePlugIn)	//unfreezing of the plug in
@@ -536,7 +536,7 @@ namespace BelneVel.CollisionDetection
 			}	
 			else if (currentProMode == ProModes.step) // wechsel von step in andere Modi
 			{
-				currentProMode = currentTemp;
+				currentProMode = newProMode;
 				thisPlugInDisplay.ParamKeyBar[0].Enabled = true;
 				thisPlugInDisplay.ParamKeyBar[1].Enabled = true;
 				stringMotionPointer.EnableTextBox();
@@ -663,12 +663,12 @@ namespace BelneVel.CollisionDetection
 			else
 			{
 				ArrayValue curVal = KRL.Variables["/R1/TM_BIB/rTQM_MOT[]"].ADSValue as ArrayValue;	
-				// The array is scanned only when it differs from the cached mF. Otherwise the
+				// The array is scanned only when it differs from cachedMotorFactors. Otherwise the
 				// image falls back to 0.
-				if (mF != curVal)
+				if (cachedMotorFactors != curVal)
 				{
 					// Arraydaten wurden geändert, wird aktualisiert:
-					mF   = curVal;
+					cachedMotorFactors = curVal;
 					// Only the first five elements are checked. The first element above 1 selects
 					// image 1.
 					for (int i= 0; i < 5; i++)
@@ -753,15 +753,15 @@ namespace BelneVel.CollisionDetection
 
 	
 
-		private MessageHelper mh;
+		private MessageHelper messageHelper;
 
 		internal MessageHelper TqmMessageHelper
 		{
 			get
 			{
-				if (mh == null)
-					mh = new MessageHelper("TQM", "TQM");
-				return mh;
+				if (messageHelper == null)
+					messageHelper = new MessageHelper("TQM", "TQM");
+				return messageHelper;
 			}
 		}
 
@@ -794,7 +794,7 @@ namespace BelneVel.CollisionDetection
 		private ProStates currentProState;
 		private ProModes currentProMode;
 		private OperationModes currentOpMode;
-		private ArrayValue mF;
+		private ArrayValue cachedMotorFactors;
 		/// <summary>
 		/// Maps the full offset variable path to the string last written to it by
 		/// SaveCollDetectValues.

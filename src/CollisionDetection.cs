@@ -30,10 +30,10 @@ namespace BelneVel.CollisionDetection
 		/// </summary>
 		private enum Softkey
 		{
-			TQM_Not_Active	= (short)62,
-			TQM_Active		= (short)63,
-			TQM_FreezeSave	= (short)64,
-			TQM_FreezeCancel= (short)65
+			TQM_Not_Active	= 62,
+			TQM_Active		= 63,
+			TQM_FreezeSave	= 64,
+			TQM_FreezeCancel= 65
 		}
 
 		private IRobot robot;
